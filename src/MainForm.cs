@@ -209,7 +209,7 @@ internal sealed partial class MainForm : Form
 
             if (kind == StringTable.GetText208())
             {
-                response = BrowserInfo.Read(config, webView.CoreWebView2?.Environment.BrowserVersionString);
+                response = BrowserInfo.CollectSystemInfo(config, webView.CoreWebView2?.Environment.BrowserVersionString);
             }
             else if (kind == StringTable.GetText209())
             {
