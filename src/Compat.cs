@@ -19,8 +19,10 @@ namespace Kiosk
         {
             public static int ProcessId => Process.GetCurrentProcess().Id;
 
-            /// The entry assembly's path: the exe on Windows, not the mono runtime that runs it here.
-            public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+            /// The entry assembly's path: the exe on Windows, not the mono runtime that runs it here;
+            /// the process's own file when no managed exe started it.
+            public static string? ProcessPath =>
+                Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule?.FileName;
 
             public static long TickCount64 => (long)GetTickCount64();
         }

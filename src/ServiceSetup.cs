@@ -119,10 +119,11 @@ internal static class ServiceSetup
         FileLogger.StartSession("uninstall");
         try
         {
-            ServiceControl("stop");
-            int deleted = ServiceControl("delete");
-            if (deleted != 0 && deleted != ServiceDoesNotExist)
-                CheckServiceControl(deleted, "delete");
+            if (StartupRegistry.ServiceInstalled)
+            {
+                ServiceControl("stop");
+                CheckServiceControl(ServiceControl("delete"), "delete");
+            }
 
             StartupRegistry.RemoveAutostart();
             if (Directory.Exists(InstallDir) && !RunningInstalled)
@@ -137,8 +138,6 @@ internal static class ServiceSetup
             return Fail("uninstall", ex);
         }
     }
-
-    const int ServiceDoesNotExist = 1060;
 
     /// Runs sc.exe with the command for this program's service and gives its exit code.
     static int ServiceControl(string command, string more = "")
