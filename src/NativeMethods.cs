@@ -72,8 +72,7 @@ internal static class NativeMethods
                 return Failed(nameof(CreateEnvironmentBlock), out message);
 
             var startup = new StartupInfo { cb = Marshal.SizeOf<StartupInfo>(), lpDesktop = @"winsta0\default" };
-            string commandLine = StringTable.GetText20() + path + StringTable.GetText20()
-                + (arguments.Length > 0 ? " " + arguments : StringTable.GetText12());
+            string commandLine = ServiceSetup.QuotePath(path) + (arguments.Length > 0 ? " " + arguments : StringTable.GetText12());
             if (!CreateProcessAsUser(primaryToken, null, commandLine, IntPtr.Zero, IntPtr.Zero, false,
                     CreateUnicodeEnvironment, environment, null, ref startup, out ProcessInformation process))
                 return Failed(nameof(CreateProcessAsUser), out message);

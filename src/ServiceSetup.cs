@@ -28,7 +28,7 @@ internal static class ServiceSetup
 
     /// True when this process runs from the install folder.
     public static bool RunningInstalled =>
-        string.Equals(Path.GetFullPath(SourceDir).TrimEnd('\\', '/'), InstallDir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+        string.Equals(SourceDir, InstallDir, StringComparison.OrdinalIgnoreCase);
 
     /// The version that the last install recorded, or null when none is installed.
     public static string? InstalledVersion

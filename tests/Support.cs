@@ -24,7 +24,7 @@ public abstract class KioskTest : IDisposable
             Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + path);
     }
 
-    public virtual void Dispose()
+    public void Dispose()
     {
         Environment.SetEnvironmentVariable(StringTable.GetText5(), null);
         Directory.Delete(Dir, recursive: true);

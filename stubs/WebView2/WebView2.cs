@@ -114,7 +114,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly Microsoft.Web.WebView2.WinForms.WebView2 control;
         readonly Dictionary<string, string> virtualHosts = new(StringComparer.OrdinalIgnoreCase);
-        readonly List<string> documentCreatedScripts = new();
 
         internal CoreWebView2(CoreWebView2Environment environment, Microsoft.Web.WebView2.WinForms.WebView2 control)
         {
@@ -144,11 +143,9 @@ namespace Microsoft.Web.WebView2.Core
                 virtualHosts[hostName] = folderPath;
         }
 
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            documentCreatedScripts.Add(javaScript);
-            return Task.FromResult((documentCreatedScripts.Count - 1).ToString());
-        }
+        /// The stand-in runs no scripts; it gives the script's id as the browser does.
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
+            Task.FromResult(Guid.NewGuid().ToString());
 
         public void Navigate(string uri)
         {
