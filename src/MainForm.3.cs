@@ -31,11 +31,12 @@ internal sealed partial class MainForm
 
     /// <summary>
     /// Each failed load schedules a reload after 10 seconds. A reload that also fails schedules
-    /// another, so retries continue until a load succeeds.
+    /// another, so retries continue until a load succeeds. A navigation cancelled because its
+    /// address is not allowed leaves the current page as it is.
     /// </summary>
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs arguments)
     {
-        if (!arguments.IsSuccess)
+        if (!arguments.IsSuccess && arguments.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
         {
             BeginInvoke(new Action(async () =>
             {

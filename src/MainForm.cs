@@ -412,7 +412,8 @@ internal sealed partial class MainForm : Form
         {
             WindowState = FormWindowState.Normal;
         }
-        if (!options.Windowed)
+        // Only a locked full-screen window is put on top, as in SyncLocal.
+        if (!options.Windowed && deactivateToTray)
         {
             // Setting TopMost to its current value has no effect, so toggling it forces the window
             // back on top.

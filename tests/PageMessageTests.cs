@@ -78,7 +78,7 @@ public class PageMessageTests : KioskTest
     [Fact]
     public void ShowBringsTheHiddenWindowBackAndPostsForeground()
     {
-        using var player = new Player();
+        using var player = new Player(windowed: false);
         player.Request(1, StringTable.GetText209());
         Assert.True(ClosingHides(player));
         Ui.Run(() => player.Form.Close());
@@ -87,6 +87,10 @@ public class PageMessageTests : KioskTest
         player.Request(2, StringTable.GetText212());
         Assert.True(Ui.Run(() => player.Form.Visible));
         Assert.True(player.Posted().Last(p => p.GetProperty("type").GetString() == StringTable.GetText225()).GetProperty("value").GetBoolean());
+        // Full screen, only a locked window stays on top.
+        Assert.False(Ui.Run(() => player.Form.TopMost));
+        player.Request(3, StringTable.GetText210(), "{\"locked\":true}");
+        Assert.True(Ui.Run(() => player.Form.TopMost));
     }
 
     [Fact]
@@ -126,7 +130,13 @@ public class PageMessageTests : KioskTest
     [Fact]
     public void NavigationStaysOnTheServersSchemeAndAuthority()
     {
-        using var player = new Player("http://127.0.0.1:9");
+        // The page is served from the bridge folder, so it loads and is not retried.
+        string server = "https://" + StringTable.GetText390();
+        Directory.CreateDirectory(ScriptBridge.Dir);
+        File.WriteAllText(Path.Combine(ScriptBridge.Dir, "player.html"), "");
+        using var player = new Player(server);
+        int starts = 0;
+        Ui.Run(() => player.WebView.CoreWebView2!.NavigationStarting += (_, _) => starts++);
         int id = 0;
         string Shown(string address)
         {
@@ -135,8 +145,11 @@ public class PageMessageTests : KioskTest
             return Ui.Run(() => player.WebView.Text);
         }
 
-        foreach (string address in new[] { "http://other.example/", "https://127.0.0.1:9/", "http://127.0.0.1:10/" })
+        foreach (string address in new[] { "http://other.example/", "http://" + StringTable.GetText390() + "/", server + ":444/" })
             Assert.DoesNotContain(address, Shown(address));
-        Assert.Contains("http://127.0.0.1:9/next.html", Shown("http://127.0.0.1:9/next.html"));
+        // A blocked link does not reload the page 10 s later.
+        Thread.Sleep(11_000);
+        Assert.Equal(3, Ui.Run(() => starts));
+        Assert.Contains(server + "/next.html", Shown(server + "/next.html"));
     }
 }

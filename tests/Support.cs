@@ -73,7 +73,7 @@ static class Ui
     }
 }
 
-/// A windowed player as Program.Main runs it, with the page's side of the browser stand-in:
+/// A player (windowed unless asked) as Program.Main runs it, with the page's side of the browser stand-in:
 /// messages go in through it, and the player's posts are read from standard output.
 sealed class Player : IDisposable
 {
@@ -83,7 +83,7 @@ sealed class Player : IDisposable
     public readonly MainForm Form;
     public readonly WebView2 WebView;
 
-    public Player(string serverUrl = "http://127.0.0.1:9", bool mute = false)
+    public Player(string serverUrl = "http://127.0.0.1:9", bool mute = false, bool windowed = true)
     {
         Console.SetIn(new StringReader(""));
         Console.SetOut(synchronizedOutput);
@@ -92,7 +92,7 @@ sealed class Player : IDisposable
         var config = new LaunchConfig { ServerUrl = serverUrl };
         Form = Ui.Run(() =>
         {
-            var form = new MainForm(config, new LaunchOptions(true, mute, false, null));
+            var form = new MainForm(config, new LaunchOptions(windowed, mute, false, null));
             form.Show();
             return form;
         });

@@ -24,6 +24,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2ProcessFailedReason { Unexpected, Unresponsive, Terminated, Crashed, LaunchFailed, OutOfMemory }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class WebView2RuntimeNotFoundException : Exception
     {
     }
@@ -98,9 +100,15 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) => IsSuccess = isSuccess;
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus)
+        {
+            IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
+        }
 
         public bool IsSuccess { get; }
+
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -151,15 +159,19 @@ namespace Microsoft.Web.WebView2.Core
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
+            // As in the browser, a cancelled navigation completes unsuccessfully.
             if (starting.Cancel)
+            {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
                 return;
+            }
 
             source = uri;
             control.ShowLoad(uri, null);
             Task.Run(() => Load(uri)).ContinueWith(load => control.RaiseOnUiThread(() =>
             {
                 control.ShowLoad(uri, load.Result);
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(load.Result));
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(load.Result, CoreWebView2WebErrorStatus.Unknown));
             }));
         }
 
