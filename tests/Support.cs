@@ -73,8 +73,8 @@ static class Ui
     }
 }
 
-/// A player (windowed unless asked) as Program.Main runs it, with the page's side of the browser stand-in:
-/// messages go in through it, and the player's posts are read from standard output.
+/// A player (windowed unless asked) as Program.Main runs it, with the page's side of the browser
+/// stand-in: messages go in through it, and the player's posts are read from standard output.
 sealed class Player : IDisposable
 {
     static readonly StringWriter output = new();
