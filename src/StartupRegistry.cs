@@ -16,17 +16,17 @@ namespace Kiosk;
 /// </summary>
 internal static class StartupRegistry
 {
-    const string hausRunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-    const string hausKey = "Software\\ZenbeTix";
-    const string hausValueName = "ZenbeTix";
+    const string RunKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+    const string SettingsKeyPath = "Software\\ZenbeTix";
+    const string RunValueName = "ZenbeTix";
 
     public static bool ServiceInstalled
     {
         get
         {
             // Only the presence of the service key counts, not whether the service runs.
-            using var hausService = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ZenbeTix");
-            return hausService != null;
+            using var serviceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ZenbeTix");
+            return serviceKey != null;
         }
     }
 
@@ -35,7 +35,7 @@ internal static class StartupRegistry
     {
         get
         {
-            using var key = Registry.CurrentUser.OpenSubKey(hausKey);
+            using var key = Registry.CurrentUser.OpenSubKey(SettingsKeyPath);
             // A missing key, a missing value or a non-DWORD value all read as on; only a stored 0
             // is off.
             return key?.GetValue("Enabled") is not int value || value != 0; // default on
@@ -44,7 +44,7 @@ internal static class StartupRegistry
         {
             try
             {
-                using var key = Registry.CurrentUser.CreateSubKey(hausKey);
+                using var key = Registry.CurrentUser.CreateSubKey(SettingsKeyPath);
                 key.SetValue("Enabled", value ? 1 : 0, RegistryValueKind.DWord);
             }
             catch (Exception ex) { FileLogger.Error("store the On/Off state", ex); }
@@ -58,9 +58,9 @@ internal static class StartupRegistry
     public static void RemoveAutostart() {
         try
         {
-            using var runKey = Registry.CurrentUser.OpenSubKey(hausRunKey, writable: true);
+            using var runKey = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
             // A missing Run key or value is a no-op.
-            runKey?.DeleteValue(hausValueName, throwOnMissingValue: false);
+            runKey?.DeleteValue(RunValueName, throwOnMissingValue: false);
         }
         catch (Exception ex) { FileLogger.Error("remove ZenbeTix from Windows autostart", ex); }
     }
@@ -74,17 +74,17 @@ internal static class StartupRegistry
         try
         {
             // CreateSubKey makes the Run key if absent, so the key is never null here.
-            using var cool = Registry.CurrentUser.CreateSubKey(hausRunKey, writable: true);
+            using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true);
             if (Enabled && !ServiceInstalled) {
                 string newValue = StringTable.GetText20() + Environment.ProcessPath + StringTable.GetText20();
                 // Rewrites only when the stored path differs beyond letter case; a non-string
                 // value counts as different.
-                if (!String.Equals(cool.GetValue(hausValueName) as string, newValue, StringComparison.OrdinalIgnoreCase)) {
-                    cool.SetValue(hausValueName, newValue, RegistryValueKind.String);
+                if (!String.Equals(runKey.GetValue(RunValueName) as string, newValue, StringComparison.OrdinalIgnoreCase)) {
+                    runKey.SetValue(RunValueName, newValue, RegistryValueKind.String);
                     FileLogger.Info(nameof(StartupRegistry) + "Reconcile set key" + newValue);
                 }
-            } else if (cool.GetValue(hausValueName) != null) {
-                cool.DeleteValue(hausValueName, throwOnMissingValue: false);
+            } else if (runKey.GetValue(RunValueName) != null) {
+                runKey.DeleteValue(RunValueName, throwOnMissingValue: false);
                 FileLogger.Info(nameof(StartupRegistry) + "reconciled");
             }
         }
