@@ -24,7 +24,7 @@ internal sealed partial class MainForm
             case CoreWebView2ProcessFailedKind.BrowserProcessExited:
             case CoreWebView2ProcessFailedKind.RenderProcessExited:
             case CoreWebView2ProcessFailedKind.RenderProcessUnresponsive:
-                RelaunchVisible();
+                Relaunch();
                 break;
         }
     }

@@ -14,15 +14,15 @@ internal sealed partial class MainForm : Form
     private readonly LaunchConfig config;
     private readonly LaunchOptions options;
     private readonly WebView2 webView;
-    private readonly System.Windows.Forms.Timer volumeTimer = new() { Interval = 3_000 };
+    private readonly System.Windows.Forms.Timer controlTimer = new() { Interval = 3_000 };
     private readonly NotifyIcon notifyIcon;
     private readonly ToolStripMenuItem exitMenuItem;
-    private readonly ToolStripMenuItem enabledMenuItem;
+    private readonly ToolStripMenuItem startupMenuItem;
     private readonly ScriptBridge scriptBridge = new();
     private bool releasedMode;
-    private bool deactivateToTray;
+    private bool locked;
     private bool allowVolumeEnforcementThisSession;
-    private int? apiVolume;
+    private int? pageVolume;
     private bool exiting;
     private bool foreground;
 
@@ -43,7 +43,7 @@ internal sealed partial class MainForm : Form
         this.options = options;
         // A fresh session starts locked and enforcing volume, unless the released file already
         // exists.
-        deactivateToTray = allowVolumeEnforcementThisSession = !releasedMode;
+        locked = allowVolumeEnforcementThisSession = !releasedMode;
         Text = StringTable.GetText197();
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BackColor = Color.Black;
@@ -62,34 +62,34 @@ internal sealed partial class MainForm : Form
             var screens = Screen.AllScreens;
             // An out-of-range or negative screen index falls back to the primary screen.
             Bounds = (config.Screen >= 0 && config.Screen < screens.Length ? screens[config.Screen] : Screen.PrimaryScreen!).Bounds;
-            TopMost = deactivateToTray;
+            TopMost = locked;
             ShowInTaskbar = false;
         }
 
         Controls.Add(webView);
 
-        // Starts disabled. SyncLocal enables it only while the window is not locked.
+        // Starts disabled. ApplyLockState enables it only while the window is not locked.
         exitMenuItem = new ToolStripMenuItem(StringTable.GetText198(), null, ExitMenuItemClick)
         {
             Enabled = false
         };
         var contextMenu = new ContextMenuStrip();
-        contextMenu.Items.Add(StringTable.GetText199(), null, TrayEnableMenuItemClick);
-        contextMenu.Items.Add(StringTable.GetText200(), null, OpenMenuItemClick);
-        enabledMenuItem = new ToolStripMenuItem(StringTable.GetText201())
+        contextMenu.Items.Add(StringTable.GetText199(), null, ShowMenuItemClick);
+        contextMenu.Items.Add(StringTable.GetText200(), null, SettingsMenuItemClick);
+        startupMenuItem = new ToolStripMenuItem(StringTable.GetText201())
         {
             CheckOnClick = true,
             Checked = StartupRegistry.Enabled,
             Enabled = false
         };
         // Each toggle writes the startup registry setting immediately.
-        enabledMenuItem.CheckedChanged += (_, _) => StartupRegistry.Enabled = enabledMenuItem.Checked;
+        startupMenuItem.CheckedChanged += (_, _) => StartupRegistry.Enabled = startupMenuItem.Checked;
 
         // The startup toggle is offered only in full-screen, non-dev runs without the service
         // installed.
         if (!StartupRegistry.ServiceInstalled && !options.Windowed && !LaunchConfig.IsDev)
         {
-            contextMenu.Items.Add(enabledMenuItem);
+            contextMenu.Items.Add(startupMenuItem);
         }
         contextMenu.Items.Add(new ToolStripSeparator());
         contextMenu.Items.Add(exitMenuItem);
@@ -101,7 +101,7 @@ internal sealed partial class MainForm : Form
             Visible = true,
             ContextMenuStrip = contextMenu
         };
-        notifyIcon.DoubleClick += (_, _) => ShowAppFromUserAction();
+        notifyIcon.DoubleClick += (_, _) => ShowApp();
 
         Load += WindowLoad;
         Activated += (_, _) => UpdateForeground();
@@ -109,8 +109,8 @@ internal sealed partial class MainForm : Form
         Resize += (_, _) => UpdateForeground();
         // Every 3 seconds this re-applies the volume, reports focus changes and, while locked,
         // pulls the window back to the front.
-        volumeTimer.Tick += (_, _) => ControlTick();
-        volumeTimer.Start();
+        controlTimer.Tick += (_, _) => ControlTick();
+        controlTimer.Start();
     }
 
     private async Task InitializeWebViewAsync()
@@ -175,7 +175,7 @@ internal sealed partial class MainForm : Form
         FileLogger.Info(StringTable.GetText392() + config.ServerUrl + StringTable.GetText393());
         core.Navigate(config.ServerUrl + StringTable.GetText393());
         // Applies the initial lock and volume state once navigation has started.
-        SyncLocal();
+        ApplyLockState();
     }
 
     private bool IsAllowedUri(string? value)
@@ -216,24 +216,24 @@ internal sealed partial class MainForm : Form
                 // Release clears the page volume, unlocks, and stops config volume enforcement for
                 // this session.
                 SetReleased(true);
-                apiVolume = null;
-                deactivateToTray = false;
+                pageVolume = null;
+                locked = false;
                 allowVolumeEnforcementThisSession = false;
-                SyncLocal();
+                ApplyLockState();
             }
             else if (kind == StringTable.GetText210())
             {
                 SetReleased(false);
                 // Locks only when the value holds a boolean true under this key. A non-boolean
                 // throws and is logged.
-                deactivateToTray = value.ValueKind == JsonValueKind.Object
-                                   && value.TryGetProperty(StringTable.GetText217(), out var locked)
-                                   && locked.GetBoolean();
+                locked = value.ValueKind == JsonValueKind.Object
+                         && value.TryGetProperty(StringTable.GetText217(), out var lockRequested)
+                         && lockRequested.GetBoolean();
                 // Enforcement defaults to on when the value or the key is missing.
                 allowVolumeEnforcementThisSession = value.ValueKind != JsonValueKind.Object
                                                     || !value.TryGetProperty(StringTable.GetText218(), out var enforce)
                                                     || enforce.GetBoolean();
-                SyncLocal();
+                ApplyLockState();
             }
             else if (kind == StringTable.GetText211())
             {
@@ -244,17 +244,17 @@ internal sealed partial class MainForm : Form
                     SetReleased(false);
                     // Clamped to 0–100, e.g. 150 becomes 100 and -5 becomes 0. This value then
                     // takes precedence over the config volume.
-                    apiVolume = Math.Clamp(requested, 0, 100);
+                    pageVolume = Math.Clamp(requested, 0, 100);
                     EnforceVolume();
                 }
             }
             else if (kind == StringTable.GetText212())
             {
-                ShowAppFromUserAction();
+                ShowApp();
             }
             else if (kind == StringTable.GetText213())
             {
-                RelaunchVisible();
+                Relaunch();
             }
             else if (kind == StringTable.GetText214())
             {
@@ -322,19 +322,19 @@ internal sealed partial class MainForm : Form
         PostToPage(new { type = StringTable.GetText225(), value = isForeground });
     }
 
-    private void SyncLocal()
+    private void ApplyLockState()
     {
         // TopMost follows the lock state only in full-screen mode.
         if (!options.Windowed)
         {
-            TopMost = deactivateToTray;
+            TopMost = locked;
         }
 
-        exitMenuItem.Enabled = !deactivateToTray;
-        enabledMenuItem.Enabled = !deactivateToTray;
-        if (deactivateToTray)
+        exitMenuItem.Enabled = !locked;
+        startupMenuItem.Enabled = !locked;
+        if (locked)
         {
-            ShowAppFromUserAction();
+            ShowApp();
         }
         EnforceVolume();
     }
@@ -348,9 +348,9 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        if (apiVolume.HasValue)
+        if (pageVolume.HasValue)
         {
-            SystemVolume.Enforce(apiVolume.Value);
+            SystemVolume.Enforce(pageVolume.Value);
             return;
         }
 
@@ -395,13 +395,13 @@ internal sealed partial class MainForm : Form
     {
         EnforceVolume();
         UpdateForeground();
-        if (deactivateToTray && !options.Windowed && !IsForeground())
+        if (locked && !options.Windowed && !IsForeground())
         {
-            ShowAppFromUserAction();
+            ShowApp();
         }
     }
 
-    private void ShowAppFromUserAction()
+    private void ShowApp()
     {
         if (!Visible)
         {
@@ -412,8 +412,8 @@ internal sealed partial class MainForm : Form
         {
             WindowState = FormWindowState.Normal;
         }
-        // Only a locked full-screen window is put on top, as in SyncLocal.
-        if (!options.Windowed && deactivateToTray)
+        // Only a locked full-screen window is put on top, as in ApplyLockState.
+        if (!options.Windowed && locked)
         {
             // Setting TopMost to its current value has no effect, so toggling it forces the window
             // back on top.
@@ -432,7 +432,7 @@ internal sealed partial class MainForm : Form
         if (!exiting && arguments.CloseReason == CloseReason.UserClosing)
         {
             arguments.Cancel = true;
-            if (!deactivateToTray)
+            if (!locked)
             {
                 Hide();
                 notifyIcon.ShowBalloonTip(3_000, StringTable.GetText6(), StringTable.GetText229(), ToolTipIcon.Info);
@@ -441,7 +441,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        volumeTimer.Stop();
+        controlTimer.Stop();
         notifyIcon.Visible = false;
         NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionState.Continuous);
         base.OnFormClosing(arguments);
@@ -450,7 +450,7 @@ internal sealed partial class MainForm : Form
     protected override bool ProcessCmdKey(ref Message message, Keys keyData)
     {
         // Alt+F4 is swallowed only while locked.
-        if (keyData == (Keys.Alt | Keys.F4) && deactivateToTray)
+        if (keyData == (Keys.Alt | Keys.F4) && locked)
         {
             return true;
         }
@@ -468,12 +468,12 @@ internal sealed partial class MainForm : Form
         Close();
     }
 
-    private void TrayEnableMenuItemClick(object? sender, EventArgs e)
+    private void ShowMenuItemClick(object? sender, EventArgs e)
     {
-        ShowAppFromUserAction();
+        ShowApp();
     }
 
-    private void OpenMenuItemClick(object? sender, EventArgs e)
+    private void SettingsMenuItemClick(object? sender, EventArgs e)
     {
         // Reads the config fresh from disk, not the copy this window started with.
         var dialog = new InstallDialog(LaunchConfig.Load());
@@ -494,11 +494,11 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            RelaunchVisible();
+            Relaunch();
         }
     }
 
-    private void RelaunchVisible()
+    private void Relaunch()
     {
         FileLogger.Info(StringTable.GetText230());
         // The new instance receives this process id and the current windowed and mute choices.
@@ -519,7 +519,7 @@ internal sealed partial class MainForm : Form
     {
         if (disposing)
         {
-            volumeTimer.Dispose();
+            controlTimer.Dispose();
             notifyIcon.Dispose();
             scriptBridge.Dispose();
             webView.Dispose();
