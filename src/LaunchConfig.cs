@@ -89,11 +89,11 @@ internal sealed class LaunchConfig
         // A missing or unreadable machine file falls back to defaults. Only ServerUrl is taken
         // from the user file; its other settings are ignored.
         LaunchConfig machineOrDefaults = ReadFrom(Path.Combine(MachineDir, ConfigFileName)) ?? new LaunchConfig();
-        LaunchConfig? appConfig = ReadFrom(Path.Combine(UserDir, ConfigFileName));
+        LaunchConfig? userConfig = ReadFrom(Path.Combine(UserDir, ConfigFileName));
 
         // A blank or whitespace user URL never overrides the machine one.
-        if (appConfig != null && !string.IsNullOrWhiteSpace(appConfig.ServerUrl))
-            machineOrDefaults.ServerUrl = appConfig.ServerUrl;
+        if (userConfig != null && !string.IsNullOrWhiteSpace(userConfig.ServerUrl))
+            machineOrDefaults.ServerUrl = userConfig.ServerUrl;
 
         // Normalised after the overlay so either source is cleaned; for example "  x// " becomes
         // "x".

@@ -476,9 +476,7 @@ internal sealed partial class MainForm : Form
     private void SettingsMenuItemClick(object? sender, EventArgs e)
     {
         // Reads the config fresh from disk, not the copy this window started with.
-        var dialog = new InstallDialog(LaunchConfig.Load());
-        dialog.TopMost = true;
-        using (dialog)
+        using (var dialog = new InstallDialog(LaunchConfig.Load()) { TopMost = true })
         {
             if (dialog.ShowDialog(this) != DialogResult.OK)
             {
